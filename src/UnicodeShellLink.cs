@@ -35,7 +35,8 @@ internal static class UnicodeShellLink
             writer.Write(new byte[12]);
             writer.Write(suffixUnicodeOffset + 2);
             writer.Write(LinkInfoHeaderSize);
-            // VolumeIDAndLocalBasePath, then the offsets; there is no network part.
+            // VolumeIDAndLocalBasePath, then the offsets: the VolumeID right after this header, no
+            // network part.
             writer.Write(1);
             writer.Write(LinkInfoHeaderSize);
             writer.Write(basePathOffset);
