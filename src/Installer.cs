@@ -208,7 +208,7 @@ internal sealed class InstallerForm : Form
         worker.RunWorkerAsync();
     }
 
-    private static bool Reparse(string path)
+    private static bool IsReparsePoint(string path)
     {
         // A path that does not exist returns false instead of throwing from GetAttributes.
         return (Directory.Exists(path) || File.Exists(path)) && (File.GetAttributes(path) & FileAttributes.ReparsePoint) != 0;
@@ -234,7 +234,7 @@ internal sealed class InstallerForm : Form
         // "Veldeza2".
         string root = Path.GetFullPath(destination) + Path.DirectorySeparatorChar;
         // The destination is refused as a link before anything is written into it.
-        if (Reparse(destination))
+        if (IsReparsePoint(destination))
         {
             throw new InvalidOperationException("安装目录为链接，请联系在线客服核查。");
         }
@@ -269,7 +269,7 @@ internal sealed class InstallerForm : Form
             string ancestor = output;
             while (ancestor.Length >= destination.Length)
             {
-                if (Reparse(ancestor)) throw new InvalidOperationException("安装目录中存在链接，请联系在线客服核查。");
+                if (IsReparsePoint(ancestor)) throw new InvalidOperationException("安装目录中存在链接，请联系在线客服核查。");
                 ancestor = Path.GetDirectoryName(ancestor);
                 if (ancestor == null) break;
             }
