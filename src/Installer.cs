@@ -70,9 +70,9 @@ internal sealed class InstallerForm : Form
         manual.ForeColor = Color.Firebrick;
         manual.Font = new Font(Font.FontFamily, 9.5F);
 
-        LinkLabel open = new LinkLabel();
-        open.Text = "查看开源组件说明";
-        open.Bounds = new Rectangle(30, 372, 220, 25);
+        LinkLabel notice = new LinkLabel();
+        notice.Text = "查看开源组件说明";
+        notice.Bounds = new Rectangle(30, 372, 220, 25);
         LinkLabel recovery = new LinkLabel();
         recovery.Text = "下载领航断网急救箱（Windows）";
         recovery.Bounds = new Rectangle(260, 372, 290, 25);
@@ -88,7 +88,7 @@ internal sealed class InstallerForm : Form
                 MessageBox.Show(this, "暂时无法打开浏览器，请在联网后重试急救箱下载。", "下载暂不可用", MessageBoxButtons.OK, MessageBoxIcon.Information);
             }
         };
-        open.LinkClicked += delegate
+        notice.LinkClicked += delegate
         {
             MessageBox.Show(this, "领航包含 sing-box、Mihomo 及其 GPL 等开源许可证和上游源码资料。请查看 NETWORK-V2-NOTICE.txt、runtime/cores/core-manifest.json 和 LICENSES.chromium.html。", "开源组件说明", MessageBoxButtons.OK, MessageBoxIcon.Information);
         };
@@ -113,7 +113,7 @@ internal sealed class InstallerForm : Form
         close.Bounds = new Rectangle(478, 504, 72, 35);
         close.Click += delegate { Close(); };
 
-        Controls.AddRange(new Control[] { title, slogan, info, manual, open, recovery, accept, progress, bar, install, close });
+        Controls.AddRange(new Control[] { title, slogan, info, manual, notice, recovery, accept, progress, bar, install, close });
 
         worker.WorkerReportsProgress = true;
         worker.DoWork += delegate
@@ -181,18 +181,18 @@ internal sealed class InstallerForm : Form
             error.StartPosition = FormStartPosition.CenterParent;
             error.MinimizeBox = false;
             error.MaximizeBox = false;
-            Label label1 = new Label();
-            label1.Text = message;
-            label1.Bounds = new Rectangle(24, 20, 552, 108);
-            Label label2 = new Label();
-            label2.Text = RecoveryInstructions;
-            label2.ForeColor = Color.Firebrick;
-            label2.Bounds = new Rectangle(24, 138, 552, 148);
+            Label messageLabel = new Label();
+            messageLabel.Text = message;
+            messageLabel.Bounds = new Rectangle(24, 20, 552, 108);
+            Label instructionsLabel = new Label();
+            instructionsLabel.Text = RecoveryInstructions;
+            instructionsLabel.ForeColor = Color.Firebrick;
+            instructionsLabel.Bounds = new Rectangle(24, 138, 552, 148);
             Button ok = new Button();
             ok.Text = "确定";
             ok.Bounds = new Rectangle(492, 302, 84, 32);
             ok.DialogResult = DialogResult.OK;
-            error.Controls.AddRange(new Control[] { label1, label2, ok });
+            error.Controls.AddRange(new Control[] { messageLabel, instructionsLabel, ok });
             error.AcceptButton = ok;
             error.CancelButton = ok;
             error.ShowDialog(this);
